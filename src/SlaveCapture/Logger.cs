@@ -1,0 +1,115 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+namespace SlaveCapture
+{
+  public class Logger
+  {
+    private FormLog frmLog;
+    private string logFileName;
+
+    public Logger()
+    {
+      this.frmLog = new FormLog();
+      this.logFileName = "C:\\event.log";
+      DateTime now = DateTime.Now;
+      string date = now.Day.ToString() + "/";
+      date = date + now.Month.ToString() + "/";
+      date += now.Year.ToString();
+      // These header lines go to the list and the log file before the old-file check below.
+      this.AddLog("==============================================================================");
+      this.AddLog("=                    LOG event from capture slave v1.3                       =" + date);
+      this.AddLog("==============================================================================");
+      this.frmLog.LogClosing += new FormLog.Log_Closing(this.frmLog_LogClosing);
+      try
+      {
+        FileInfo fileInfo = new FileInfo(this.LogFileName);
+        // Compares only day-of-month numbers: a file created on the 5th is kept on the 6th and
+        // deleted on the 8th.
+        if (Math.Abs(DateTime.Now.Day - fileInfo.CreationTime.Day) <= 1)
+          return;
+        fileInfo.Delete();
+      }
+      catch
+      {
+      }
+    }
+
+    public string LogFileName
+    {
+      get => this.logFileName;
+      set => this.logFileName = value;
+    }
+
+    public void AddLog(string message)
+    {
+      // A null message adds nothing to the list or the file.
+      if (message == null)
+        return;
+      string time = this.timeString();
+      this.frmLog.AddList(time, message, "");
+      this.AppendLogFile("[" + time + "] " + message);
+    }
+
+    public void AddLog(string message, string value)
+    {
+      if (message == null)
+        return;
+      string time = this.timeString();
+      this.frmLog.AddList(time, message, value);
+      string message1 = "[" + time + "] " + message;
+      // The value is appended after " : " only when non-empty.
+      if (value != null && value.Length > 0)
+        message1 = message1 + " : " + value;
+      this.AppendLogFile(message1);
+    }
+
+    public void ShowLog()
+    {
+      this.frmLog.Show();
+      this.frmLog.Focus();
+    }
+
+    private string timeString()
+    {
+      DateTime now = DateTime.Now;
+      // Zero-padded, e.g. 9:05:03 and 42 ms give "09:05:03.042".
+      return now.Hour.ToString("00") + ":" + now.Minute.ToString("00") + ":" + now.Second.ToString("00") + "." + now.Millisecond.ToString("000");
+    }
+
+    private void AppendLogFile(string message)
+    {
+      try
+      {
+        // An empty file name turns off file output, but the on-screen list still gets entries.
+        if (this.logFileName.Length <= 0)
+          return;
+        string path = this.logFileName;
+        FileMode mode = FileMode.OpenOrCreate;
+        if (File.Exists(this.logFileName))
+          mode = FileMode.Append;
+        FileStream fileStream = new FileStream(path, mode);
+        string s1 = message + "\r\n";
+        // ASCII encoding writes any non-ASCII character as '?'.
+        byte[] bytes = Encoding.ASCII.GetBytes(s1);
+        fileStream.Write(bytes, 0, bytes.Length);
+        fileStream.Close();
+        fileStream.Dispose();
+      }
+      catch
+      {
+      }
+    }
+
+    private void frmLog_LogClosing(bool sender, EventArgs e)
+    {
+      // A closed form cannot be shown again, so a fresh, empty one is created and subscribed.
+      if (!sender)
+        return;
+      this.frmLog = new FormLog();
+      this.frmLog.LogClosing += new FormLog.Log_Closing(this.frmLog_LogClosing);
+    }
+  }
+}
