@@ -9,7 +9,7 @@ namespace SlaveCapture
 {
     class CheckUpdate
     {
-        private string URL = "http://www.bririrel.com/Download/bookslave.txt";
+        private string URL = Properties.Settings.Default.UpdateURL;
 
         public CheckUpdate()
         {

@@ -356,7 +356,7 @@ namespace SlaveCapture
 
                 for (int i = 0; i < messageSplit.Length; i++)
                 {
-                    messageSplit[i] = "Master," + messageSplit[i].Trim();
+                    messageSplit[i] = "Master" + messageSplit[i].Trim();
                 }
             }
             return messageSplit;
@@ -428,11 +428,23 @@ namespace SlaveCapture
                             byte[] sendMessage = null;
                             sendMessage = Encoding.ASCII.GetBytes(message);
 
-                            Thread.Sleep(100);
-                            slaveSocket.Send(sendMessage, sendMessage.Length, SocketFlags.None);
-
                             string[] command = message.Split(',');
                             string cmd = command[0].Trim();
+
+                            // Set before the send: the master's request for the file can reach the
+                            // listening thread before this thread goes on.
+                            if (cmd == Command.SplitCommand + Command.SlaveCommand.SlaveEvfReturn.ToString() ||
+                                    cmd == Command.SplitCommand + Command.SlaveCommand.SlaveFilePropReturn.ToString())
+                            {
+                                //等候第一次（begin）時間
+                                if (!waitingImage)
+                                    timeoutStart = DateTime.Now;
+
+                                waitingImage = true;
+                            }
+
+                            Thread.Sleep(100);
+                            slaveSocket.Send(sendMessage, sendMessage.Length, SocketFlags.None);
 
                             if (cmd.Length > 1 && cmd.Length < 500)
                             {
@@ -446,7 +458,7 @@ namespace SlaveCapture
                                 AddLog("Error Return CMD", cmd.Length.ToString());
 
                             //送出影像
-                            if (cmd == "SlaveReturn," + Command.SlaveCommand.SlaveImageSend.ToString())
+                            if (cmd == Command.SplitCommand + Command.SlaveCommand.SlaveImageSend.ToString())
                             {
                                 AddLog("Send Image File");
                                 Thread.Sleep(500);
@@ -454,22 +466,12 @@ namespace SlaveCapture
                                 //解除封鎖→canCapture = true;
                                 canCapture = true;
                             }
-                            if (cmd == "SlaveReturn," + Command.SlaveCommand.SlaveEvfImageSend.ToString())
+                            if (cmd == Command.SplitCommand + Command.SlaveCommand.SlaveEvfImageSend.ToString())
                             {
                                 AddLog("Send Image File");
                                 Thread.Sleep(300);
                                 SlaveUploadFile(fileEvf, slaveSocket);
                             }
-                            if (cmd == "SlaveReturn," + Command.SlaveCommand.SlaveEvfReturn.ToString() ||
-                                    cmd == "SlaveReturn," + Command.SlaveCommand.SlaveFilePropReturn.ToString())
-                            {
-                                //等候第一次（begin）時間
-                                if (!waitingImage)
-                                    timeoutStart = DateTime.Now;
-
-                                waitingImage = true;
-                            }
-
                             sending = false;
                             CheckCommandQuery();
                         }
