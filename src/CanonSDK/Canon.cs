@@ -34,6 +34,7 @@ namespace CanonSDK
                 {
                     err = EDSDK.EDS_ERR_DEVICE_NOT_FOUND;
                 }
+                EDSDK.EdsRelease(cameraList);
             }
             return cameraCount;
         }

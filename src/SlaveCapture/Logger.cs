@@ -14,27 +14,26 @@ namespace SlaveCapture
     {
       this.frmLog = new FormLog();
       this.logFileName = "C:\\event.log";
-      DateTime now = DateTime.Now;
-      string date = now.Day.ToString() + "/";
-      date = date + now.Month.ToString() + "/";
-      date += now.Year.ToString();
-      // These header lines go to the list and the log file before the old-file check below.
-      this.AddLog("==============================================================================");
-      this.AddLog("=                    LOG event from capture slave v1.3                       =" + date);
-      this.AddLog("==============================================================================");
-      this.frmLog.LogClosing += new FormLog.Log_Closing(this.frmLog_LogClosing);
       try
       {
         FileInfo fileInfo = new FileInfo(this.LogFileName);
-        // Compares only day-of-month numbers: a file created on the 5th is kept on the 6th and
-        // deleted on the 8th.
-        if (Math.Abs(DateTime.Now.Day - fileInfo.CreationTime.Day) <= 1)
-          return;
-        fileInfo.Delete();
+        // Keeps a file created today or yesterday: a file created on the 5th is kept on the 6th
+        // and deleted on the 7th.
+        if (Math.Abs((DateTime.Now.Date - fileInfo.CreationTime.Date).TotalDays) > 1)
+          fileInfo.Delete();
       }
       catch
       {
       }
+      DateTime now = DateTime.Now;
+      string date = now.Day.ToString() + "/";
+      date = date + now.Month.ToString() + "/";
+      date += now.Year.ToString();
+      // These header lines go to the list and the log file after the old-file check above.
+      this.AddLog("==============================================================================");
+      this.AddLog("=                    LOG event from capture slave v1.3                       =" + date);
+      this.AddLog("==============================================================================");
+      this.frmLog.LogClosing += new FormLog.Log_Closing(this.frmLog_LogClosing);
     }
 
     public string LogFileName

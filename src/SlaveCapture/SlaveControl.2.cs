@@ -205,11 +205,14 @@ namespace SlaveCapture
 
         private void ResetNetwork()
         {
-            // shutdown socket
+            // shutdown socket; a reset socket is no longer connected
             if (slaveSocket != null)
             {
-                slaveSocket.Shutdown(SocketShutdown.Both);
-                slaveSocket.Disconnect(false);
+                if (slaveSocket.Connected)
+                {
+                    slaveSocket.Shutdown(SocketShutdown.Both);
+                    slaveSocket.Disconnect(false);
+                }
                 slaveSocket.Close();
             }
 
@@ -219,8 +222,8 @@ namespace SlaveCapture
                 masterListen.Stop(); 
             }
 
-            // shutdown thread and then restart
-            MainThread.Abort();
+            // shutdown thread and then restart; the listening thread itself ends on its own
+            if (MainThread != Thread.CurrentThread) { MainThread.Abort(); }
             slaveSocket = null;
             masterListen = null; 
 
@@ -242,7 +245,9 @@ namespace SlaveCapture
 
             while (slaveSocket != null)
             {
-                string[] command = SplitCommand(ReceiveCommand());
+                string received = ReceiveCommand();
+                if (received.Length == 0) { break; } // master closed the connection
+                string[] command = SplitCommand(received);
 
                 if (command != null)
                 {
@@ -555,10 +560,10 @@ namespace SlaveCapture
         {
             string actionString = "";
 
-            FileInfo FinfoSend = new FileInfo(path);
             Command.FileProp feedback = new Command.FileProp();
-            if (FinfoSend.Exists)
+            if (File.Exists(path))
             {
+                FileInfo FinfoSend = new FileInfo(path);
                 feedback.Name = FinfoSend.Name;
                 feedback.Size = FinfoSend.Length;
             }
@@ -583,21 +588,23 @@ namespace SlaveCapture
                     byte[] buffer = new byte[bufferSize];
 
                     // open file
-                    FileStream FS = new FileStream(path, FileMode.Open, FileAccess.Read);
-                    NetworkStream networkStream = new NetworkStream(remoteSocket);
-                    while (fileCount < fileSize && networkStream.CanWrite)
+                    using (FileStream FS = new FileStream(path, FileMode.Open, FileAccess.Read))
+                    using (NetworkStream networkStream = new NetworkStream(remoteSocket))
                     {
-                        readSize = FS.Read(buffer, 0, buffer.Length);
+                        while (fileCount < fileSize && networkStream.CanWrite)
+                        {
+                            readSize = FS.Read(buffer, 0, buffer.Length);
 
-                        networkStream.Write(buffer, 0, readSize); // write to network
-                        fileCount += readSize;
+                            networkStream.Write(buffer, 0, readSize); // write to network
+                            fileCount += readSize;
+                        }
+
+                        // close file
+                        networkStream.Close();
+                        networkStream.Dispose();
+                        FS.Close();
+                        FS.Dispose();
                     }
-
-                    // close file
-                    networkStream.Close();
-                    networkStream.Dispose();
-                    FS.Close();
-                    FS.Dispose();
                 }
             }
             catch (Exception ex)

@@ -123,8 +123,6 @@ namespace SlaveCapture
 
             timeoutStart = DateTime.Now;
             timeoutCanCapture = DateTime.Now;
-
-            NetworkChange.NetworkAddressChanged += new NetworkAddressChangedEventHandler(NetworkChange_NetworkAddressChanged);//網路
         }
         #region 程式開始運作
         public void Start()
@@ -139,6 +137,9 @@ namespace SlaveCapture
             defaultPath = Application.StartupPath + @"\temp";
 
             FindIP();
+            // Only a started slave follows the network; ResetNetwork starts again without Close.
+            NetworkChange.NetworkAddressChanged -= new NetworkAddressChangedEventHandler(NetworkChange_NetworkAddressChanged);
+            NetworkChange.NetworkAddressChanged += new NetworkAddressChangedEventHandler(NetworkChange_NetworkAddressChanged);//網路
             ipChange.Invoke(IP);
             MainThread = new Thread(new ThreadStart(Listening));
             MainThread.Start();
@@ -195,8 +196,11 @@ namespace SlaveCapture
 
                 if (slaveSocket != null)
                 {
-                    slaveSocket.Shutdown(SocketShutdown.Both);
-                    slaveSocket.Disconnect(false);
+                    if (slaveSocket.Connected)//a reset socket is no longer connected
+                    {
+                        slaveSocket.Shutdown(SocketShutdown.Both);
+                        slaveSocket.Disconnect(false);
+                    }
                     slaveSocket.Close();
                 }
                 if (masterListen != null)
@@ -226,7 +230,10 @@ namespace SlaveCapture
 
                 while (slaveSocket != null)
                 {
-                    string[] commandarray = SplitCommand(ReceiveCommand());
+                    string received = ReceiveCommand();
+                    if (received.Length == 0)
+                        break;//Master closed the connection
+                    string[] commandarray = SplitCommand(received);
                     if (commandarray != null)
                         for (int i = 0; i < commandarray.Length; i++)
                         {
@@ -504,11 +511,11 @@ namespace SlaveCapture
         public string SetFileProperty(string path)
         {
             string propertyString = "";
-            FileInfo fileInfo = new FileInfo(path);
             Command.FileProp prop;
             prop = new Command.FileProp();
-            if (fileInfo.Exists)
+            if (File.Exists(path))
             {
+                FileInfo fileInfo = new FileInfo(path);
                 prop.Name = fileInfo.Name;
                 prop.Size = fileInfo.Length;
             }
@@ -531,19 +538,20 @@ namespace SlaveCapture
                     long currentReadSize = 0;
                     int readCount = 0;
                     byte[] data = new byte[1024];
-                    FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read);
-                    NetworkStream networkStream = new NetworkStream(sendSocket);
-
-                    while (currentReadSize < fileSize && networkStream.CanWrite)
+                    using (FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read))
+                    using (NetworkStream networkStream = new NetworkStream(sendSocket))
                     {
-                        readCount = fileStream.Read(data, 0, data.Length);
-                        networkStream.Write(data, 0, readCount);
-                        currentReadSize = currentReadSize + readCount;
+                        while (currentReadSize < fileSize && networkStream.CanWrite)
+                        {
+                            readCount = fileStream.Read(data, 0, data.Length);
+                            networkStream.Write(data, 0, readCount);
+                            currentReadSize = currentReadSize + readCount;
+                        }
+                        networkStream.Close();
+                        networkStream.Dispose();
+                        fileStream.Close();
+                        fileStream.Dispose();
                     }
-                    networkStream.Close();
-                    networkStream.Dispose();
-                    fileStream.Close();
-                    fileStream.Dispose();
                 }
             }
             catch (Exception e)
@@ -573,6 +581,7 @@ namespace SlaveCapture
         }
         public void Close()
         {
+            NetworkChange.NetworkAddressChanged -= new NetworkAddressChangedEventHandler(NetworkChange_NetworkAddressChanged);
             if (slaveSocket != null)
             {
                 if (slaveSocket.Connected)

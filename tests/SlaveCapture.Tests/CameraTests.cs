@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Runtime.CompilerServices;
 using CanonSDK;
 using CanonSDK.Camera;
 using CanonSDK.Command.EVF;
@@ -74,7 +75,22 @@ namespace SlaveCapture.Tests
                 Assert.Equal(Color.Red.ToArgb(), result.GetPixel(10, 15).ToArgb());
                 Assert.Equal(Color.Blue.ToArgb(), result.GetPixel(80, 15).ToArgb());
             }
+            // Neither conversion keeps its converter alive once it returns.
+            WeakReference converter = ConvertBothWays(file);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+            Assert.False(converter.IsAlive);
             File.Delete(file);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static WeakReference ConvertBothWays(string file)
+        {
+            RAWtoBMP converter = new RAWtoBMP();
+            converter.LoadBitmap(file, new Size(30, 30)).Dispose();
+            converter.LoadBitmap(file, EDSDK.EdsImageSource.RAWFullView).Dispose();
+            return new WeakReference(converter);
         }
     }
 }

@@ -118,6 +118,18 @@ namespace SlaveCapture.Tests
             return data;
         }
 
+        // Closes without MasterDisconnect, as a master that quits does, or with a reset, as one that
+        // is killed with data unread.
+        public void Drop(bool reset)
+        {
+            disconnected = true;
+            if (reset)
+            {
+                client.LingerState = new LingerOption(true, 0);
+                client.Client.Close();
+            }
+        }
+
         public void Disconnect()
         {
             disconnected = true;
@@ -166,6 +178,10 @@ namespace SlaveCapture.Tests
                 master.Disconnect();
                 Assert.ThrowsAny<IOException>(() => master.Expect("SlaveConnected"));
             }
+            using (Master gone = new Master())
+                gone.Drop(false);
+            using (Master reset = new Master())
+                reset.Drop(true);
             // The slave listens again and greets the next master.
             using (Master again = new Master())
                 again.Send("MasterConnect");
@@ -177,6 +193,12 @@ namespace SlaveCapture.Tests
             string path = Path.Combine(Path.GetTempPath(), "capture_" + Guid.NewGuid().ToString("N") + ".jpg");
             using (Master master = new Master())
             {
+                // Before the first capture there is no file.
+                master.Send("MasterGetFileProp");
+                Assert.Equal("SlaveFilePropReturn,,0", master.Expect("SlaveFilePropReturn"));
+                master.Send("MasterGetImage");
+                master.Expect("SlaveImageSend");
+
                 master.Send("MasterCapture," + Path.Combine(path, "missing-folder", "p.jpg"));
                 master.Send("MasterGetCameraStatus");
                 Assert.Equal("SlaveCameraStatusReturn,Fail", master.Expect("SlaveCameraStatusReturn"));

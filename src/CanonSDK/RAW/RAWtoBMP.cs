@@ -78,9 +78,10 @@ namespace CanonSDK.RAW
                 vwsz.width = (int)((float)imgInfo.EffectiveRect.width * r);
 
 
+                GCHandle handlemyself = new GCHandle();
                 if (err == EDSDK.EDS_ERR_OK)
                 {
-                    GCHandle handlemyself = GCHandle.Alloc(this);
+                    handlemyself = GCHandle.Alloc(this);
                     err = EDSDK.EdsSetProgressCallback(stream, inProgressCallback, EDSDK.EdsProgressOption.Periodically, (IntPtr)handlemyself);
                 }
 
@@ -100,6 +101,7 @@ namespace CanonSDK.RAW
                     EDSDK.EdsGetPointer(stream, out data);
 
                     PointerToRGB ptrtorgb = new PointerToRGB();
+                    RetVal.Dispose();
                     RetVal = ptrtorgb.Apply(data, vwsz.width, vwsz.height);
                 }
 
@@ -107,6 +109,8 @@ namespace CanonSDK.RAW
                 EDSDK.EdsRelease(stream);
                 EDSDK.EdsRelease(newImageRef);
                 EDSDK.EdsRelease(fileStream);
+                if (handlemyself.IsAllocated)
+                    handlemyself.Free();
 
                 stream = IntPtr.Zero;
             }
@@ -148,9 +152,10 @@ namespace CanonSDK.RAW
                 vwsz.height = imgInfo.EffectiveRect.height;
                 vwsz.width = imgInfo.EffectiveRect.width;
 
+                GCHandle handlemyself = new GCHandle();
                 if (err == EDSDK.EDS_ERR_OK)
                 {
-                    GCHandle handlemyself = GCHandle.Alloc(this);
+                    handlemyself = GCHandle.Alloc(this);
                     err = EDSDK.EdsSetProgressCallback(stream, inProgressCallback, EDSDK.EdsProgressOption.Periodically, (IntPtr)handlemyself);
                 }
 
@@ -168,6 +173,7 @@ namespace CanonSDK.RAW
                     EDSDK.EdsGetPointer(stream, out data);
 
                     PointerToRGB ptrtorgb = new PointerToRGB();
+                    RetVal.Dispose();
                     RetVal = ptrtorgb.Apply(data, vwsz.width, vwsz.height);
                 }
 
@@ -175,6 +181,8 @@ namespace CanonSDK.RAW
                 EDSDK.EdsRelease(stream);
                 EDSDK.EdsRelease(newImageRef);
                 EDSDK.EdsRelease(fileStream);
+                if (handlemyself.IsAllocated)
+                    handlemyself.Free();
 
                 stream = IntPtr.Zero;
                 newImageRef = IntPtr.Zero;
@@ -226,11 +234,14 @@ namespace CanonSDK.RAW
                     newImageRef = IntPtr.Zero;
                     fileStream = IntPtr.Zero;
                 }
+                else
+                    EDSDK.EdsRelease(fileStream);
             }
 
             // A Bitmap loaded from a file keeps that file open until it is disposed, so the caller
-            // must dispose it before the next call can delete the file.
-            Bitmap outBitmap = new Bitmap(JpegFile);
+            // must dispose it before the next call can delete the file. A failed conversion returns
+            // null.
+            Bitmap outBitmap = err == EDSDK.EDS_ERR_OK ? new Bitmap(JpegFile) : null;
             return outBitmap;
 
 
