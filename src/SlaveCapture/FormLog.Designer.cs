@@ -82,5 +82,5 @@ public partial class FormLog : Form
     this.ResumeLayout(false);
   }
 
-  public delegate void Log_Closing(bool sender, System.EventArgs e);
+  public delegate void Log_Closing(bool closing, System.EventArgs e);
 }

@@ -126,9 +126,9 @@ namespace SlaveCapture
             this.BeginInvoke(new Action(() => lblIP.Text = "IP: " + ip + ":" + slaveControl.Port));
         }
 
-        private void slaveControl_GetStatus(bool sender, EventArgs e)
+        private void slaveControl_GetStatus(bool connected, EventArgs e)
         {
-            this.BeginInvoke(new Action(() => lblStatus.Text = sender ? "Master: connected" : "Master: not connected"));
+            this.BeginInvoke(new Action(() => lblStatus.Text = connected ? "Master: connected" : "Master: not connected"));
         }
 
         private void slaveControl_GetCameraInfo(object sender, EventArgs e)
@@ -175,10 +175,10 @@ namespace SlaveCapture
         }
 
         // The picture comes back through camera_ObjectEvent, which saves it at the path.
-        private void slaveControl_CamCapture(string sender, EventArgs e)
+        private void slaveControl_CamCapture(string path, EventArgs e)
         {
             slaveControl.Status = "Capturing";
-            capturePath = sender;
+            capturePath = path;
             uint err = EDSDK.EdsSendCommand(camera, EDSDK.CameraCommand_TakePicture, 0);
             if (err != EDSDK.EDS_ERR_OK)
                 CaptureFailed(err);

@@ -58,11 +58,11 @@ namespace SlaveCapture
         return;
       string time = this.timeString();
       this.frmLog.AddList(time, message, value);
-      string message1 = "[" + time + "] " + message;
+      string line = "[" + time + "] " + message;
       // The value is appended after " : " only when non-empty.
       if (value != null && value.Length > 0)
-        message1 = message1 + " : " + value;
-      this.AppendLogFile(message1);
+        line = line + " : " + value;
+      this.AppendLogFile(line);
     }
 
     public void ShowLog()
@@ -102,10 +102,10 @@ namespace SlaveCapture
       }
     }
 
-    private void frmLog_LogClosing(bool sender, EventArgs e)
+    private void frmLog_LogClosing(bool closing, EventArgs e)
     {
       // A closed form cannot be shown again, so a fresh, empty one is created and subscribed.
-      if (!sender)
+      if (!closing)
         return;
       this.frmLog = new FormLog();
       this.frmLog.LogClosing += new FormLog.Log_Closing(this.frmLog_LogClosing);

@@ -22,9 +22,9 @@ namespace SlaveCapture
         private System.Net.IPAddress hostIPAddress;
 
         // user interface
-        public delegate void Cam_Capture(string sender, EventArgs e);
+        public delegate void Cam_Capture(string path, EventArgs e);
         public delegate void Get_CameraInfo(object sender, EventArgs e);
-        public delegate void Get_Status(bool sender, EventArgs e);
+        public delegate void Get_Status(bool connected, EventArgs e);
         public delegate void Get_CameraProp(object sender, EventArgs e);
         public delegate void Set_CameraProp(uint PropertyID, uint data, EventArgs e);
         public delegate void Get_PropData(object sender, EventArgs e);
@@ -63,7 +63,7 @@ namespace SlaveCapture
         private DateTime timeoutCanCapture = DateTime.Now;
          
         // thread
-        private Thread MainThread;
+        private Thread listeningThread;
 
         public SlaveControl()
         {
@@ -149,8 +149,8 @@ namespace SlaveCapture
             FindIP();
 
             // start thread for network listening
-            MainThread = new Thread(new ThreadStart(Listening));
-            MainThread.Start();
+            listeningThread = new Thread(new ThreadStart(Listening));
+            listeningThread.Start();
         }
          
         private void FindIP()
@@ -223,7 +223,7 @@ namespace SlaveCapture
             }
 
             // shutdown thread and then restart; the listening thread itself ends on its own
-            if (MainThread != Thread.CurrentThread) { MainThread.Abort(); }
+            if (listeningThread != Thread.CurrentThread) { listeningThread.Abort(); }
             slaveSocket = null;
             masterListen = null; 
 
@@ -653,7 +653,7 @@ namespace SlaveCapture
                 slaveSocket.Disconnect(false);
                 slaveSocket.Close();
             } 
-            MainThread.Abort();
+            listeningThread.Abort();
 
             if (masterListen != null) { masterListen.Stop(); }
 

@@ -34,16 +34,16 @@ namespace SlaveCapture
         public List<string> commandQuery;//Capture
         private DateTime timeoutStart;//EVF
         private DateTime timeoutCanCapture;
-        private Thread MainThread;
+        private Thread listeningThread;
 
         #region Delegate raiseEvent
-        public delegate void Cam_Capture(string sender, EventArgs e);
+        public delegate void Cam_Capture(string path, EventArgs e);
         public delegate void Set_CameraProp(uint PropertyID, uint data, EventArgs e);
         public delegate void Get_CameraInfo(object sender, EventArgs e);
         public delegate void Get_CameraProp(object sender, EventArgs e);
         public delegate void Get_PropData(object sender, EventArgs e);
         public delegate void Cam_EvfControl(object sender, EventArgs e);
-        public delegate void Get_Status(bool sender, EventArgs e);
+        public delegate void Get_Status(bool connected, EventArgs e);
         public delegate void LogChange(string message, string value);
         public delegate void IPChange(string ip);
         #endregion
@@ -141,8 +141,8 @@ namespace SlaveCapture
             NetworkChange.NetworkAddressChanged -= new NetworkAddressChangedEventHandler(NetworkChange_NetworkAddressChanged);
             NetworkChange.NetworkAddressChanged += new NetworkAddressChangedEventHandler(NetworkChange_NetworkAddressChanged);//網路
             ipChange.Invoke(IP);
-            MainThread = new Thread(new ThreadStart(Listening));
-            MainThread.Start();
+            listeningThread = new Thread(new ThreadStart(Listening));
+            listeningThread.Start();
         }
 
         //Find our IP address
@@ -243,11 +243,11 @@ namespace SlaveCapture
 
                             if (cmd.Length > 1 && cmd.Length < 500)
                             {
-                                string p1 = cmd.Replace("Master", "Receive");
-                                string p2 = message.Remove(0, cmd.Length);
-                                if (p2.Length > 1)
-                                    p2 = p2.Remove(0, 1);
-                                AddLog(p1, p2);
+                                string receiveMsg = cmd.Replace("Master", "Receive");
+                                string receiveValue = message.Remove(0, cmd.Length);
+                                if (receiveValue.Length > 1)
+                                    receiveValue = receiveValue.Remove(0, 1);
+                                AddLog(receiveMsg, receiveValue);
                             }
                             else
                                 AddLog("Error CMD", cmd.Length.ToString());
@@ -455,11 +455,11 @@ namespace SlaveCapture
 
                             if (cmd.Length > 1 && cmd.Length < 500)
                             {
-                                string p1 = cmd.Replace("Slave", "Return");
-                                string p2 = message.Remove(0, cmd.Length);
-                                if (p2.Length > 1)
-                                    p2 = p2.Remove(0, 1);
-                                AddLog(p1, p2);
+                                string sendMsg = cmd.Replace("Slave", "Return");
+                                string sendValue = message.Remove(0, cmd.Length);
+                                if (sendValue.Length > 1)
+                                    sendValue = sendValue.Remove(0, 1);
+                                AddLog(sendMsg, sendValue);
                             }
                             else
                                 AddLog("Error Return CMD", cmd.Length.ToString());
@@ -590,7 +590,7 @@ namespace SlaveCapture
                 slaveSocket.Disconnect(false);
                 slaveSocket.Close();
             }
-            MainThread.Abort();
+            listeningThread.Abort();
             if (masterListen != null)
                 masterListen.Stop();
             slaveSocket = null;
@@ -628,14 +628,14 @@ namespace SlaveCapture
             AddLog("Network Change");
             //檢查IP是否改變，重新啟動Listen
             IPHostEntry host = Dns.GetHostEntry(Dns.GetHostName());
-            string p0 = IP;
+            string newIP = IP;
             for (int i = 0; i < host.AddressList.Length; i++)
                 if (host.AddressList[i].AddressFamily == AddressFamily.InterNetwork)
                 {
-                    p0 = host.AddressList[i].ToString();
+                    newIP = host.AddressList[i].ToString();
                     break;
                 }
-            if (p0 != IP && canAutoReset)
+            if (newIP != IP && canAutoReset)
             {
                 canAutoReset = false;
                 Close();//原連線關閉

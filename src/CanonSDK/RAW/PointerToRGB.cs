@@ -44,11 +44,11 @@ namespace CanonSDK
                 byte* src = (byte*)(image.ToPointer());
                 byte* scan0 = (byte*)data.Scan0.ToPointer();
 
-                for (int lonDimension = 0; lonDimension < height; ++lonDimension)
+                for (int row = 0; row < height; ++row)
                 {
                     // Format24bppRgb stores each pixel as B,G,R, so source bytes 0 and 2 are
                     // swapped.
-                    for (int latDimension = 0; latDimension < width; ++latDimension)
+                    for (int column = 0; column < width; ++column)
                     {
                         (scan0 + 2)[0] = (src)[0];
                         (scan0 + 1)[0] = (src + 1)[0];
@@ -74,8 +74,8 @@ namespace CanonSDK
             /// <returns>Bitmap Object</returns>
             public unsafe Bitmap Apply(IntPtr image)
             {
-                uint lenght;
-                EDSDK.EdsGetLength(image, out lenght);
+                uint length;
+                EDSDK.EdsGetLength(image, out length);
                 EDSDK.EdsImageInfo imageInfo;
                 EDSDK.EdsGetImageInfo(image, EDSDK.EdsImageSource.Thumbnail, out imageInfo);
 
@@ -93,9 +93,9 @@ namespace CanonSDK
                 byte* src = (byte*)(image.ToPointer());
                 byte* scan0 = (byte*)data.Scan0.ToPointer();
 
-                for (int lonDimension = 0; lonDimension < height; ++lonDimension)
+                for (int row = 0; row < height; ++row)
                 {
-                    for (int latDimension = 0; latDimension < width; ++latDimension)
+                    for (int column = 0; column < width; ++column)
                     {
                         (scan0 + 2)[0] = (src)[0];
                         (scan0 + 1)[0] = (src + 1)[0];
