@@ -17,12 +17,11 @@ namespace SlaveCapture
 
         public string CheckVersion()
         {
-             string url = URL; 
              string website = "";
 
              try
              {
-                 HttpWebRequest Req = (HttpWebRequest)WebRequest.Create(url);
+                 HttpWebRequest Req = (HttpWebRequest)WebRequest.Create(URL);
                  Req.Timeout = 20000;
                  Req.UserAgent = "Code Sample Web Client";
                  HttpWebResponse webResponse = (HttpWebResponse)Req.GetResponse();
@@ -32,8 +31,7 @@ namespace SlaveCapture
                  StreamReader loResponseStream = new
                      StreamReader(webResponse.GetResponseStream(), enc);
 
-                 string strResponse = loResponseStream.ReadToEnd();
-                 website = strResponse;
+                 website = loResponseStream.ReadToEnd();
                  
                  webResponse.Close();
                  loResponseStream.Close();
@@ -58,9 +56,9 @@ namespace SlaveCapture
             VersionChecked result = VersionChecked.NotLatest;
              
             // check update and internet
-            string s = CheckVersion().Trim();
-            if (s == "") { result = VersionChecked.NotConnect; }
-            if (s == AssemblyVersion.ToString()) { result = VersionChecked.IsLatest; }
+            string latestVersion = CheckVersion().Trim();
+            if (latestVersion == "") { result = VersionChecked.NotConnect; }
+            if (latestVersion == AssemblyVersion) { result = VersionChecked.IsLatest; }
 
             return  result;
         }

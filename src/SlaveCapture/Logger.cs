@@ -85,14 +85,12 @@ namespace SlaveCapture
         // An empty file name turns off file output, but the on-screen list still gets entries.
         if (this.logFileName.Length <= 0)
           return;
-        string path = this.logFileName;
         FileMode mode = FileMode.OpenOrCreate;
         if (File.Exists(this.logFileName))
           mode = FileMode.Append;
-        FileStream fileStream = new FileStream(path, mode);
-        string s1 = message + "\r\n";
+        FileStream fileStream = new FileStream(this.logFileName, mode);
         // ASCII encoding writes any non-ASCII character as '?'.
-        byte[] bytes = Encoding.ASCII.GetBytes(s1);
+        byte[] bytes = Encoding.ASCII.GetBytes(message + "\r\n");
         fileStream.Write(bytes, 0, bytes.Length);
         fileStream.Close();
         fileStream.Dispose();

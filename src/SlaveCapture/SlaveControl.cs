@@ -357,9 +357,7 @@ namespace SlaveCapture
             string[] messageSplit = null;
             if (command != null)
             {
-                string[] command2;
-                command2 = command.Split(new[] { Command.SplitCommandNumber }, StringSplitOptions.RemoveEmptyEntries);
-                messageSplit = command2;
+                messageSplit = command.Split(new[] { Command.SplitCommandNumber }, StringSplitOptions.RemoveEmptyEntries);
 
                 for (int i = 0; i < messageSplit.Length; i++)
                 {
@@ -432,8 +430,7 @@ namespace SlaveCapture
                             string message = commandQuery[0];
                             commandQuery.RemoveAt(0);
 
-                            byte[] sendMessage = null;
-                            sendMessage = Encoding.ASCII.GetBytes(message);
+                            byte[] sendMessage = Encoding.ASCII.GetBytes(message);
 
                             string[] command = message.Split(',');
                             string cmd = command[0].Trim();
@@ -510,16 +507,14 @@ namespace SlaveCapture
         //Master讀取檔案資訊
         public string SetFileProperty(string path)
         {
-            string propertyString = "";
-            Command.FileProp prop;
-            prop = new Command.FileProp();
+            Command.FileProp prop = new Command.FileProp();
             if (File.Exists(path))
             {
                 FileInfo fileInfo = new FileInfo(path);
                 prop.Name = fileInfo.Name;
                 prop.Size = fileInfo.Length;
             }
-            propertyString = prop.Name.ToString() + ","
+            string propertyString = prop.Name + ","
                 + prop.Size.ToString();
 
             return propertyString;
@@ -528,7 +523,6 @@ namespace SlaveCapture
 
         private void SlaveUploadFile(string path, Socket socket)
         {
-            Socket sendSocket = socket;
             try
             {
                 FileInfo file = new FileInfo(path);
@@ -539,7 +533,7 @@ namespace SlaveCapture
                     int readCount = 0;
                     byte[] data = new byte[1024];
                     using (FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read))
-                    using (NetworkStream networkStream = new NetworkStream(sendSocket))
+                    using (NetworkStream networkStream = new NetworkStream(socket))
                     {
                         while (currentReadSize < fileSize && networkStream.CanWrite)
                         {
@@ -601,13 +595,11 @@ namespace SlaveCapture
         {
             if (slaveSocket != null && slaveSocket.Connected)
             {
-                string command2 = command.ToString();
-                string responder = command2.Replace("Slave", "Return");
+                string responder = command.ToString().Replace("Slave", "Return");
                 AddLog(responder);
 
                 string message = Command.SplitCommand + command.ToString();
-                byte[] sendMessage = null;
-                sendMessage = Encoding.ASCII.GetBytes(message);
+                byte[] sendMessage = Encoding.ASCII.GetBytes(message);
                 slaveSocket.Send(sendMessage, sendMessage.Length, SocketFlags.None);
             }
         }

@@ -66,16 +66,16 @@ namespace CanonSDK.RAW
                 EDSDK.EdsCreateMemoryStream(0, out stream);
 
                 // A zero-width or zero-height view gives a zero scale and so a zero-sized target.
-                float w = (float)ViewSize.Width / (float)imgInfo.EffectiveRect.width;
-                float h = (float)ViewSize.Height / (float)imgInfo.EffectiveRect.height;
+                float w = (float)ViewSize.Width / imgInfo.EffectiveRect.width;
+                float h = (float)ViewSize.Height / imgInfo.EffectiveRect.height;
                 // Picks the larger scale factor so the scaled image covers the whole view area and
                 // may overflow it in one dimension. For a 6000x4000 rectangle and an 800x600 view,
                 // w is 0.133 and h is 0.15, so r is 0.15 and the result is 900x600.
                 float r = w > h ? w : h;
 
                 EDSDK.EdsSize vwsz = new EDSDK.EdsSize();
-                vwsz.height = (int)((float)imgInfo.EffectiveRect.height * r);
-                vwsz.width = (int)((float)imgInfo.EffectiveRect.width * r);
+                vwsz.height = (int)(imgInfo.EffectiveRect.height * r);
+                vwsz.width = (int)(imgInfo.EffectiveRect.width * r);
 
 
                 GCHandle handlemyself = new GCHandle();

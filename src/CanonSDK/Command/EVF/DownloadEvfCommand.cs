@@ -21,7 +21,6 @@ namespace CanonSDK
             public DownloadEvfCommand(Camera.CameraModel model, string Filename)
                 : base(model)
             {
-                evfFilename = "Image.jpg";
                 evfFilename = Filename;
             }
 
