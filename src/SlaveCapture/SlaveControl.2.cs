@@ -192,7 +192,7 @@ namespace SlaveCapture
             {
                 AddLog("Exception : " + socketEx.ErrorCode.ToString(), socketEx.Message);
 
-                if (socketEx.ErrorCode == 10054)
+                if (socketEx.SocketErrorCode == SocketError.ConnectionReset)
                 {
                     AddLog("Auto reset network");
                     ResetNetwork();

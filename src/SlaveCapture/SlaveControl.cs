@@ -183,7 +183,7 @@ namespace SlaveCapture
             {
                 AddLog("Socket Close: " + ex.ErrorCode.ToString(), ex.Message);
                 //Network Reset Restart
-                if (ex.ErrorCode == 10054)
+                if (ex.SocketErrorCode == SocketError.ConnectionReset)
                     ResetNetwork();
             }
         }
