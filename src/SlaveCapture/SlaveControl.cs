@@ -169,14 +169,12 @@ namespace SlaveCapture
             {
                 IPEndPoint localEndPoint = new IPEndPoint(hostIPAddress, port);
                 masterListen = new TcpListener(localEndPoint);
+                masterListen.Start(); //開始監聽
+                while (masterListen != null)
                 {
-                    masterListen.Start(); //開始監聽
-                    while (masterListen != null)
-                    {
-                        slaveSocket = masterListen.AcceptSocket();
-                        if (slaveSocket.Connected)
-                            SendAndReceive();
-                    }
+                    slaveSocket = masterListen.AcceptSocket();
+                    if (slaveSocket.Connected)
+                        SendAndReceive();
                 }
             }
             catch (SocketException ex)//網路強制關閉
@@ -383,37 +381,31 @@ namespace SlaveCapture
         //傳送Command
         public void AddCommandQuery(string param)
         {
+            if (slaveSocket != null && slaveSocket.Connected)
             {
-                if (slaveSocket != null && slaveSocket.Connected)
-                {
-                    //加入指令
-                    string[] command = param.Split(',');
+                //加入指令
+                string[] command = param.Split(',');
 
-                    if (command[0] == Command.SlaveCommand.SlaveEvfImageSend.ToString() ||
-                        command[0] == Command.SlaveCommand.SlaveImageSend.ToString())
-                    {
-                        //插入第一筆：圖檔傳送
-                        waitingImage = false;
-                        commandQuery.Insert(0, Command.SplitCommand + param);
-                    }
-                    else
-                        commandQuery.Add(Command.SplitCommand + param);
-                    //傳送測試
-                    if (!sending)
-                        CheckCommandQuery();
+                if (command[0] == Command.SlaveCommand.SlaveEvfImageSend.ToString() ||
+                    command[0] == Command.SlaveCommand.SlaveImageSend.ToString())
+                {
+                    //插入第一筆：圖檔傳送
+                    waitingImage = false;
+                    commandQuery.Insert(0, Command.SplitCommand + param);
                 }
+                else
+                    commandQuery.Add(Command.SplitCommand + param);
+                //傳送測試
+                if (!sending)
+                    CheckCommandQuery();
             }
         }
         private void CheckCommandQuery()
         {
+            if (slaveSocket != null && slaveSocket.Connected)
             {
-                if (slaveSocket != null && slaveSocket.Connected)
-                {
-                    {
-                        if (commandQuery.Count > 0)
-                            SendRespondInQuery();
-                    }
-                }
+                if (commandQuery.Count > 0)
+                    SendRespondInQuery();
             }
         }
         private void SendRespondInQuery()
