@@ -24,16 +24,16 @@ namespace SlaveCapture
       ListViewItem listViewItem = new ListViewItem(time);
       listViewItem.SubItems.Add(message);
       listViewItem.SubItems.Add(value);
-      Color whiteSmoke = Color.WhiteSmoke;
+      Color backColor = Color.WhiteSmoke;
       // Picks the colour from the count before adding, so rows alternate starting with White: row
       // 0 White, row 1 WhiteSmoke, row 2 White.
       if (this.lsvLog.Items.Count % 2 == 0)
-        whiteSmoke = Color.White;
+        backColor = Color.White;
       this.lsvLog.Items.Add(listViewItem);
       if (this.lsvLog.Items.Count <= 0)
         return;
       this.lsvLog.Items[this.lsvLog.Items.Count - 1].EnsureVisible();
-      this.lsvLog.Items[this.lsvLog.Items.Count - 1].BackColor = whiteSmoke;
+      this.lsvLog.Items[this.lsvLog.Items.Count - 1].BackColor = backColor;
     }
 
     /// <summary>
